@@ -69,7 +69,7 @@ public static class RenameTokenRenderer
     {
         string prefix = Sanitize(renderedSoFar.ToString());
         for (int n = 1; n <= MaxProbes; n++)
-            if (!pathExists($"{targetDir}\\{prefix}{n}")) return n;
+            if (!pathExists(System.IO.Path.Combine(targetDir, prefix + n))) return n;
         throw new System.InvalidOperationException(
             $"No free rename index below {MaxProbes} in '{targetDir}' for prefix '{prefix}'.");
     }

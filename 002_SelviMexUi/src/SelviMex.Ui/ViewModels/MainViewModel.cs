@@ -96,8 +96,8 @@ public sealed partial class MainViewModel : ObservableObject
         if (!_settingsStore.LoadOrDefault(new SelviMex.Infrastructure.Persistence.Settings()).Initialized)
         {
 Onboarding = new OnboardingViewModel(
-                onConfirm: ConfirmOnboarding,
-                onSkip: SkipOnboarding)
+                confirm: ConfirmOnboarding,
+                skip: SkipOnboarding)
             {
                 DownloadsPath = _downloadsPathProvider(),
                 DesktopPath = _desktopPathProvider(),

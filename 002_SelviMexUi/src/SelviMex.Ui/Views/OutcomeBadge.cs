@@ -39,7 +39,7 @@ public sealed class OutcomeBadge : TextBlock
         Text = label;
         Foreground = new SolidColorBrush(Color.Parse(fg));
         Background = new SolidColorBrush(Color.Parse(bg));
-        TextDecorations = strike ? TextDecorations.Strikethrough : null;
+        TextDecorations = strike ? Avalonia.Media.TextDecorations.Strikethrough : null;
         FontSize = 11;
         FontWeight = FontWeight.SemiBold;
         Padding = new Thickness(8, 2);
