@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SelviMex.Core.Rules;
 using SelviMex.Infrastructure.Engine;
+using SelviMex.Infrastructure.History;
 using SelviMex.Infrastructure.Persistence;
 using SelviMex.Ui;
 using SelviMex.Ui.ViewModels;
@@ -93,11 +94,12 @@ public sealed class UiTests : IDisposable
         Assert.Equal("undone", main.History.RunGroups[0].Rows[0].Outcome);
         Assert.False(main.History.RunGroups[0].CanUndoRun);
 
-        main.TidyAllCommand.Execute(null);
-        Poll.Until(() => main.History.RunGroups.Count == 2, "the second run");
-        Assert.False(File.Exists(pdf));
-        main.History.UndoRunCommand.Execute(main.History.RunGroups[0]);
+        _dir.File("in/b.pdf"); // the watcher takes a new file, but not the one undo put back
+        Poll.Until(() => main.History.RunGroups.Count == 2, "the watcher's run");
         Assert.True(File.Exists(pdf));
+        Assert.Equal("b.pdf", Assert.Single(main.History.RunGroups[0].Rows).FileName);
+        main.History.UndoRunCommand.Execute(main.History.RunGroups[0]);
+        Assert.True(File.Exists(_dir.Path("in", "b.pdf")));
         Assert.Equal(["Tidy Now: queued 1 folder. Check History for the run.", "Undo: restored a.pdf.", "Run undone: restored 1 file."],
             _notifier.Messages.Distinct());
     }
@@ -189,6 +191,8 @@ public class WindowTests
     public void The_main_window_shows_its_three_pages_and_the_rule_editor_opens()
     {
         using var dir = new TempDir();
+        new HistoryStore(dir.Path("data", "history.json")).Append(
+            [new HistoryRow { RunId = "r", ActionType = ActionType.Move, SourcePath = dir.Path("in", "a.pdf"), DestinationPath = dir.Path("a.pdf") }]);
         (MainViewModel main, RuleEngine engine) = App.Compose(dir.Path("data"), new RecordingNotifier(), action => action());
         using RuleEngine _ = engine;
         main.Onboarding!.SkipCommand.Execute(null);
@@ -205,9 +209,14 @@ public class WindowTests
         tabs.SelectedIndex = 1;
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("PREVIEW", window.GetVisualDescendants().OfType<ModeBadge>().Single().Text);
+        main.Rules.SetMode(rule, RuleMode.Execute);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("EXECUTE", window.GetVisualDescendants().OfType<ModeBadge>().Single().Text);
         tabs.SelectedIndex = 2;
         Dispatcher.UIThread.RunJobs();
         Assert.Same(main.History, window.GetVisualDescendants().OfType<HistoryPage>().Single().DataContext);
+        Assert.Equal("OK", window.GetVisualDescendants().OfType<OutcomeBadge>().Single().Text);
+        Assert.Same(main.History.UndoRowCommand, window.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "Undo").Command);
 
         var editor = new RuleEditorWindow(new RuleEditorViewModel(rule));
         editor.Show();

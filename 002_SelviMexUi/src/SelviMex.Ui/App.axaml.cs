@@ -22,7 +22,8 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             var notifier = new UiNotifier();
-            string dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "SelviMex");
+            string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+            string dataFolder = Path.Combine(appData, "SelviMex");
             (MainViewModel main, RuleEngine engine) = Compose(dataFolder, notifier, action => Dispatcher.UIThread.Post(action));
             var window = new MainWindow { DataContext = main };
             notifier.Attach(window);
@@ -44,7 +45,7 @@ public partial class App : Application
         var trialGate = new TrialGate(settings, license);
         var engine = new RuleEngine(rules, history, trialGate, new RecycleBin(Path.Combine(dataFolder, "Recycle Bin")),
             notifier.Show);
-        var main = new MainViewModel(settings, rules, history, new UndoService(history), engine, notifier,
+        var main = new MainViewModel(settings, rules, history, new UndoService(history, engine.ExpectOwnOutput), engine, notifier,
             new AutostartStandIn(), trialGate, license, recentDryRunCount: history.RecentDryRunCount, runOnUi: runOnUi);
         return (main, engine);
     }

@@ -16,7 +16,7 @@ public sealed class RuleEngine : IEngineControl, IDisposable
     /// <summary>A file is taken once no event came for it for this long.</summary>
     public static readonly TimeSpan SettleTime = TimeSpan.FromSeconds(1);
 
-    // Events for a path the engine itself just wrote are its own output, not a new file.
+    // Events for a path SelviMex itself just wrote (the engine or an undo) are its own output, not a new file.
     private static readonly TimeSpan OwnOutputWindow = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan Poll = TimeSpan.FromMilliseconds(200);
 
@@ -165,7 +165,8 @@ public sealed class RuleEngine : IEngineControl, IDisposable
         }
     }
 
-    private void ExpectOwnOutput(string path)
+    /// <summary>A path SelviMex itself is about to write: its events for a while are not a new file.</summary>
+    public void ExpectOwnOutput(string path)
     {
         lock (_pending) _ownOutput[path] = DateTime.UtcNow;
     }

@@ -8,8 +8,15 @@ public enum UndoResult { Restored, AlreadyUndone, NotFound, Failed }
 public sealed class UndoService
 {
     private readonly HistoryStore _history;
+    private readonly Action<string>? _restoring;
 
-    public UndoService(HistoryStore history) => _history = history ?? throw new ArgumentNullException(nameof(history));
+    /// <param name="restoring">Told each path a file is about to be put back at, so the engine
+    /// does not take it for a new file.</param>
+    public UndoService(HistoryStore history, Action<string>? restoring = null)
+    {
+        _history = history ?? throw new ArgumentNullException(nameof(history));
+        _restoring = restoring;
+    }
 
     public UndoResult UndoSingle(long id)
     {
@@ -31,6 +38,7 @@ public sealed class UndoService
                 if (File.Exists(row.SourcePath) || Directory.Exists(row.SourcePath))
                     throw new IOException($"{row.SourcePath} is taken by another file.");
                 Directory.CreateDirectory(Path.GetDirectoryName(row.SourcePath)!);
+                _restoring?.Invoke(row.SourcePath);
                 File.Move(destination, row.SourcePath);
             }
         }

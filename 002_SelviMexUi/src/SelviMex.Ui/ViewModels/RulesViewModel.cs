@@ -192,6 +192,7 @@ public sealed partial class RulesViewModel : ObservableObject
         if (rule.Mode == mode) return;
         rule.Mode = mode;
         Persist();
+        ReloadRules();
     }
 
     /// <summary>Confirmation text for activating a rule, based on how many dry-run actions it previewed recently.</summary>
