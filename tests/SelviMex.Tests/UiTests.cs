@@ -212,6 +212,7 @@ public class WindowTests
         main.Rules.SetMode(rule, RuleMode.Execute);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("EXECUTE", window.GetVisualDescendants().OfType<ModeBadge>().Single().Text);
+        Assert.True(rule.Enabled); // rebuilding the rows toggles nothing
         tabs.SelectedIndex = 2;
         Dispatcher.UIThread.RunJobs();
         Assert.Same(main.History, window.GetVisualDescendants().OfType<HistoryPage>().Single().DataContext);

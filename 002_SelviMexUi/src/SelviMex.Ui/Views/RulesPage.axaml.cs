@@ -163,7 +163,7 @@ public partial class RulesPage : UserControl
 
     private void ApplyEnabledToggle(object? sender, bool value)
     {
-        if ((sender as Control)?.Tag is Rule rule)
+        if ((sender as Control)?.DataContext is Rule rule) // not Tag: a row being cleared unchecks before its Tag clears
         {
             ViewModel.SetEnabled(rule, value);
         }
