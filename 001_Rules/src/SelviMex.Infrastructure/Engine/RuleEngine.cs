@@ -96,8 +96,15 @@ public sealed class RuleEngine : IEngineControl, IDisposable
     {
         while (!_work.IsCompleted)
         {
-            if (_work.TryTake(out Action? job, Poll)) job();
-            RunSettled();
+            try
+            {
+                if (_work.TryTake(out Action? job, Poll)) job();
+                RunSettled();
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // A folder changed under the engine (say, deleted mid-run): the next reload or event tries again.
+            }
         }
     }
 
