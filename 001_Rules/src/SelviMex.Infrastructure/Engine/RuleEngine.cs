@@ -68,6 +68,12 @@ public sealed class RuleEngine : IEngineControl, IDisposable
         return folders.Select(f => f.Path).ToList();
     }
 
+    /// <summary>A path SelviMex itself is about to write: its events for a while are not a new file.</summary>
+    public void ExpectOwnOutput(string path)
+    {
+        lock (_pending) _ownOutput[path] = DateTime.UtcNow;
+    }
+
     public void Dispose()
     {
         if (_work.IsAddingCompleted) return;
@@ -170,12 +176,6 @@ public sealed class RuleEngine : IEngineControl, IDisposable
             if (_ownOutput.TryGetValue(path, out DateTime written) && DateTime.UtcNow - written < OwnOutputWindow) return;
             _pending[path] = (folder, DateTime.UtcNow);
         }
-    }
-
-    /// <summary>A path SelviMex itself is about to write: its events for a while are not a new file.</summary>
-    public void ExpectOwnOutput(string path)
-    {
-        lock (_pending) _ownOutput[path] = DateTime.UtcNow;
     }
 
     private void RunSettled()
