@@ -58,7 +58,7 @@ public sealed class UndoService
         int restored = 0, failed = 0;
         foreach (HistoryRow row in _history.RunRows(runId))
         {
-            if (row.Outcome != Outcomes.Ok || row.DestinationPath is null) continue;
+            // Rows with nothing to undo answer NotFound or AlreadyUndone and count neither way.
             switch (UndoSingle(row.Id))
             {
                 case UndoResult.Restored: restored++; break;
