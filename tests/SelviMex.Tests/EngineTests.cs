@@ -155,10 +155,12 @@ public sealed class EngineTests : IDisposable
             _events);
     }
 
-    [Fact]
-    public void After_the_trial_no_rule_runs()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // settings with the trial start cleared: no first start, so no new trial
+    public void After_the_trial_no_rule_runs(bool startRecorded)
     {
-        _settings.Save(new Settings { Initialized = true, TrialStartedUtc = DateTime.UtcNow.AddDays(-(TrialGate.TrialDays + 1)) });
+        _settings.Save(new Settings { Initialized = true, TrialStartedUtc = startRecorded ? DateTime.UtcNow.AddDays(-(TrialGate.TrialDays + 1)) : null });
         _dir.File("in/a.pdf");
         Watch("in", Rule("*", RuleMode.Execute, new MoveAction { TargetFolder = _dir.Path("out") }));
 

@@ -23,25 +23,27 @@ public sealed class TrialGate : ITrialGate
     public const int TrialDays = 14;
 
     private readonly ILicenseService _license;
-    private readonly DateTime _startedUtc;
+    private readonly DateTime? _startedUtc;
 
     public TrialGate(SettingsStore settingsStore, ILicenseService license)
     {
         ArgumentNullException.ThrowIfNull(settingsStore);
         _license = license ?? throw new ArgumentNullException(nameof(license));
+        bool firstStart = !settingsStore.Exists();
         Settings settings = settingsStore.LoadOrDefault(new Settings());
-        if (settings.TrialStartedUtc is null)
+        if (firstStart)
         {
             settings.TrialStartedUtc = DateTime.UtcNow;
             settingsStore.Save(settings);
         }
-        _startedUtc = settings.TrialStartedUtc.Value;
+        _startedUtc = settings.TrialStartedUtc;
     }
 
-    // A start date in the future is no trial either: the clock or the file was set back.
+    // A start date in the future is no trial either: the clock or the file was set back. Settings with no
+    // start date were not made by a first start: the date was cleared.
     public bool IsExpired()
     {
-        TimeSpan elapsed = DateTime.UtcNow - _startedUtc;
-        return (elapsed > TimeSpan.FromDays(TrialDays) || elapsed < TimeSpan.Zero) && !_license.HasLicense();
+        TimeSpan? elapsed = DateTime.UtcNow - _startedUtc;
+        return (elapsed is not { } e || e > TimeSpan.FromDays(TrialDays) || e < TimeSpan.Zero) && !_license.HasLicense();
     }
 }

@@ -17,9 +17,11 @@ public class JsonStore<T> where T : class
 
     public JsonStore(string path) => _path = path ?? throw new ArgumentNullException(nameof(path));
 
+    public bool Exists() => File.Exists(_path);
+
     /// <summary>The stored value, or <paramref name="fallback"/> when nothing is stored yet.</summary>
     public T LoadOrDefault(T fallback)
-        => File.Exists(_path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(_path), Json) ?? fallback : fallback;
+        => Exists() ? JsonSerializer.Deserialize<T>(File.ReadAllText(_path), Json) ?? fallback : fallback;
 
     /// <summary>Writes the whole value; readers on other threads see the old file or the new one, never half.</summary>
     public void Save(T value)
