@@ -140,7 +140,7 @@ public sealed class EngineTests : IDisposable
     [Fact]
     public void A_missing_folder_pauses_once_and_resumes_when_found()
     {
-        MonitoredFolder folder = Watch("later");
+        MonitoredFolder folder = Watch("later", Rule("*.txt", RuleMode.Execute, new RenameAction { Pattern = "{name}-x{ext}" }));
         Engine.ReloadRules();
         Engine.ReloadRules();
         Poll.Until(() => Count(StatusKind.StoragePausedLine) == 1, "the pause");
@@ -150,9 +150,17 @@ public sealed class EngineTests : IDisposable
         Engine.ReloadRules();
         Poll.Until(() => Count(StatusKind.Resumed) == 1, "the resume");
 
-        Assert.Equal(
-            [new StatusEvent(StatusKind.StoragePausedLine, folder.Id, folder.Path), new StatusEvent(StatusKind.Resumed, folder.Id, folder.Path)],
-            _events);
+        // Gone and back while the engine runs: noticed with no call, and watched again.
+        Directory.Delete(folder.Path);
+        Poll.Until(() => Count(StatusKind.StoragePausedLine) == 2, "the deleted folder's pause");
+        Directory.CreateDirectory(folder.Path);
+        Poll.Until(() => Count(StatusKind.Resumed) == 2, "the resume of the folder made again");
+        _dir.File("later/dropped.txt");
+        Poll.Until(() => File.Exists(_dir.Path("later", "dropped-x.txt")), "the dropped file's run");
+
+        var paused = new StatusEvent(StatusKind.StoragePausedLine, folder.Id, folder.Path);
+        var resumed = new StatusEvent(StatusKind.Resumed, folder.Id, folder.Path);
+        Assert.Equal([paused, resumed, paused, resumed], _events.Where(e => e.Kind != StatusKind.HistoryRefreshNeeded));
     }
 
     [Theory]

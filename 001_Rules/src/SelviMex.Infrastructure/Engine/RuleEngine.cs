@@ -19,6 +19,8 @@ public sealed class RuleEngine : IEngineControl, IDisposable
     // Events for a path SelviMex itself just wrote (the engine or an undo) are its own output, not a new file.
     private static readonly TimeSpan OwnOutputWindow = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan Poll = TimeSpan.FromMilliseconds(200);
+    // A watched folder going away raises no watcher event on every system: how often to look.
+    private static readonly TimeSpan FolderCheck = TimeSpan.FromSeconds(2);
 
     private readonly RuleStore _ruleStore;
     private readonly HistoryStore _history;
@@ -30,6 +32,8 @@ public sealed class RuleEngine : IEngineControl, IDisposable
     // Engine thread only.
     private readonly List<FileSystemWatcher> _watchers = new();
     private readonly HashSet<Guid> _paused = new();
+    private List<(MonitoredFolder Folder, bool Existed)> _watched = new();
+    private DateTime _folderCheckUtc;
 
     // Filled by the watchers' threads: both under lock (_pending).
     private readonly Dictionary<string, (MonitoredFolder Folder, DateTime LastEventUtc)> _pending = new();
@@ -56,6 +60,7 @@ public sealed class RuleEngine : IEngineControl, IDisposable
         List<MonitoredFolder> folders = EnabledFolders();
         _work.Add(() =>
         {
+            CheckFolders(); // a folder found again is watched again
             var files = new List<(MonitoredFolder, string)>();
             foreach (MonitoredFolder folder in folders)
             {
@@ -106,6 +111,7 @@ public sealed class RuleEngine : IEngineControl, IDisposable
             {
                 if (_work.TryTake(out Action? job, Poll)) job();
                 RunSettled();
+                if (DateTime.UtcNow - _folderCheckUtc >= FolderCheck) CheckFolders();
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -119,6 +125,7 @@ public sealed class RuleEngine : IEngineControl, IDisposable
         foreach (FileSystemWatcher old in _watchers) old.Dispose();
         _watchers.Clear();
         List<MonitoredFolder> folders = EnabledFolders();
+        _watched = folders.Select(f => (f, Directory.Exists(f.Path))).ToList();
         // A paused folder that was removed or disabled is no longer paused.
         foreach (Guid gone in _paused.Where(id => folders.All(f => f.Id != id)).ToList()) Resume(gone, "");
         foreach (MonitoredFolder folder in folders)
@@ -144,6 +151,13 @@ public sealed class RuleEngine : IEngineControl, IDisposable
                 Pause(folder);
             }
         }
+    }
+
+    // A folder that went away or came back since it was watched: watch anew, which pauses or resumes it.
+    private void CheckFolders()
+    {
+        _folderCheckUtc = DateTime.UtcNow;
+        if (_watched.Any(w => Directory.Exists(w.Folder.Path) != w.Existed)) Watch();
     }
 
     // A missing folder is paused (once); a paused folder found again is resumed.
