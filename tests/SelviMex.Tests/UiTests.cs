@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using SelviMex.Core.Rules;
@@ -225,4 +226,36 @@ public class WindowTests
         editor.Close();
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void The_editor_shows_each_radio_choice_and_saves_it()
+    {
+        var rule = new Rule { Name = "Big", Conditions = { new SizeCondition { Bytes = 1024, Above = true } },
+            Actions = { new MoveAction { TargetFolder = "/out", Conflict = ConflictPolicy.AppendNumber } } };
+        var unchanged = new RuleEditorViewModel(rule);
+        Save(Open(unchanged));
+        Assert.Equal(RuleDto.Export(rule), RuleDto.Export(unchanged.Result!));
+
+        var fresh = new RuleEditorViewModel { RuleName = "New" };
+        fresh.AddCondition(ConditionKind.Size).SizeValue = "1";
+        fresh.AddAction(ActionKind.Move).TargetFolder = "/out";
+        RuleEditorWindow window = Open(fresh);
+        Assert.All(new[] { "Skip", "Above" }, text => Assert.True(Shown(window, text).IsChecked));
+        Shown(window, "Add a number").IsChecked = true;
+        Save(window);
+        Assert.Equal((true, ConflictPolicy.AppendNumber), (((SizeCondition)fresh.Result!.Conditions[0]).Above, ((MoveAction)fresh.Result.Actions[0]).Conflict));
+    }
+
+    private static RuleEditorWindow Open(RuleEditorViewModel editor)
+    {
+        var window = new RuleEditorWindow(editor);
+        window.Show();
+        return window;
+    }
+
+    private static RadioButton Shown(Window window, string text)
+        => window.GetVisualDescendants().OfType<RadioButton>().Single(r => (string?)r.Content == text && r.IsEffectivelyVisible);
+
+    private static void Save(Window window)
+        => window.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "Save rule").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 }
