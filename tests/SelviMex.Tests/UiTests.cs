@@ -1,11 +1,13 @@
 using System.Collections.Concurrent;
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using SelviMex.Core;
 using SelviMex.Core.Rules;
 using SelviMex.Infrastructure.Engine;
 using SelviMex.Infrastructure.History;
@@ -224,6 +226,44 @@ public class WindowTests
         editor.Show();
         Assert.Contains(editor.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "report-1.pdf");
         editor.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void A_history_filter_stays_chosen_across_an_undo()
+    {
+        using var dir = new TempDir();
+        List<MonitoredFolder> watched = [new() { Path = dir.Path("a") }, new() { Path = dir.Path("b") }];
+        new RuleStore(dir.Path("data", "rules.json")).Save(watched);
+        var history = new HistoryStore(dir.Path("data", "history.json"));
+        foreach (MonitoredFolder folder in watched)
+        {
+            string name = Path.GetFileName(folder.Path) + ".txt";
+            history.Append([new HistoryRow { RunId = name, FolderId = folder.Id,
+                ActionType = ActionType.Move, SourcePath = Path.Combine(folder.Path, name), DestinationPath = dir.File(Path.Combine("out", name)) }]);
+        }
+        (MainViewModel main, RuleEngine engine) = App.Compose(dir.Path("data"), new RecordingNotifier(), action => action());
+        using RuleEngine _ = engine;
+        main.Onboarding!.SkipCommand.Execute(null);
+
+        var window = new MainWindow { DataContext = main };
+        window.Show();
+        window.GetVisualDescendants().OfType<TabControl>().Single().SelectedIndex = 2;
+        Dispatcher.UIThread.RunJobs();
+        ComboBox folders = window.GetVisualDescendants().OfType<ComboBox>().Single(c => AutomationProperties.GetName(c) == "History folder filter");
+        folders.IsDropDownOpen = true; // picked from the open list, as a click picks it
+        Dispatcher.UIThread.RunJobs();
+        folders.SelectedIndex = 1;
+        folders.IsDropDownOpen = false;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(dir.Path("a"), ((HistoryFilterOption)folders.SelectionBoxItem!).Label);
+        main.Folders.AddFolder(Directory.CreateDirectory(dir.Path("c")).FullName); // the next refresh brings new options
+        Button undo = window.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "Undo");
+        undo.Command!.Execute(undo.CommandParameter);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(dir.Path("a"), ((HistoryFilterOption)folders.SelectionBoxItem!).Label);
+        Assert.Equal([("a.txt", Outcomes.Undone)], main.History.RunGroups.SelectMany(g => g.Rows).Select(r => (r.FileName, r.Outcome)));
         window.Close();
     }
 

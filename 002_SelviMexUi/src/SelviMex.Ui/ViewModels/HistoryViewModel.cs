@@ -166,6 +166,7 @@ public sealed partial class HistoryViewModel : ObservableObject
     private void LoadFilterOptions()
     {
         _updatingFilters = true;
+        string? folderId = SelectedFolderFilter?.Id, ruleId = SelectedRuleFilter?.Id; // clearing the options clears the combos' selection
         try
         {
             List<MonitoredFolder> folders = _ruleStore.LoadOrDefault(RuleStore.Default());
@@ -173,13 +174,13 @@ public sealed partial class HistoryViewModel : ObservableObject
             {
                 new("All folders", null),
             }.Concat(folders.Select(f => new HistoryFilterOption(f.Path, f.Id.ToString()))).ToList());
-            SelectedFolderFilter = MatchOrAll(FolderFilters, SelectedFolderFilter?.Id);
+            SelectedFolderFilter = MatchOrAll(FolderFilters, folderId);
 
             ReplaceOptions(RuleFilters, new List<HistoryFilterOption>
             {
                 new("All rules", null),
             }.Concat(folders.SelectMany(f => f.Rules).Select(r => new HistoryFilterOption(r.Name, r.Id.ToString()))).ToList());
-            SelectedRuleFilter = MatchOrAll(RuleFilters, SelectedRuleFilter?.Id);
+            SelectedRuleFilter = MatchOrAll(RuleFilters, ruleId);
         }
         finally
         {
@@ -189,6 +190,7 @@ public sealed partial class HistoryViewModel : ObservableObject
 
     private static void ReplaceOptions(ObservableCollection<HistoryFilterOption> target, List<HistoryFilterOption> options)
     {
+        if (target.SequenceEqual(options)) return; // unchanged: a combo picking one of them keeps what it shows
         target.Clear();
         foreach (HistoryFilterOption option in options)
         {
