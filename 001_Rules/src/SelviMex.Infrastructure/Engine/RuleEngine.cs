@@ -60,7 +60,7 @@ public sealed class RuleEngine : IEngineControl, IDisposable
         List<MonitoredFolder> folders = EnabledFolders();
         _work.Add(() =>
         {
-            CheckFolders(); // a folder found again is watched again
+            if (_paused.Count > 0) Watch(); // a paused folder found again is resumed and watched again
             var files = new List<(MonitoredFolder, string)>();
             foreach (MonitoredFolder folder in folders)
             {
