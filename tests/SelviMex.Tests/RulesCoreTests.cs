@@ -87,8 +87,9 @@ public class RulesCoreTests
     public void Rename_n_skips_the_indexes_taken_in_the_folder()
     {
         using var dir = new TempDir();
-        dir.File("scan_1");
-        dir.File("scan_2");
+        dir.File("scan_1"); // only the whole name counts as taken
+        dir.File("scan_1-2.pdf");
+        dir.File("scan_2-3.pdf");
 
         string name = RenameTokenRenderer.Render("scan_{n}-{n}{ext}", "x.pdf", DateTime.Now, dir.Root, File.Exists);
 

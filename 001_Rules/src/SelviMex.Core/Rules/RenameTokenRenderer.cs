@@ -14,13 +14,13 @@ public static class RenameTokenRenderer
     private static readonly HashSet<char> InvalidFileNameChars = new(System.IO.Path.GetInvalidFileNameChars());
 
     public static string Render(string pattern, string fileName, System.DateTime fileTimeLocal,
-        string targetDir, Func<string, bool> pathExists)
+        string targetDir, Func<string, bool> pathExists, int? firstIndex = null)
     {
         string nameNoExt = System.IO.Path.GetFileNameWithoutExtension(fileName);
         string ext = System.IO.Path.GetExtension(fileName);
 
         var sb = new StringBuilder(pattern.Length + nameNoExt.Length + ext.Length);
-        int? index = null;
+        int? index = firstIndex - 1; // given: the first {n} renders it (FirstFreeIndex's probes)
 
         for (int i = 0; i < pattern.Length; i++)
         {
@@ -40,7 +40,8 @@ public static class RenameTokenRenderer
                 case "name": sb.Append(nameNoExt); break;
                 case "ext": sb.Append(ext); break;
                 case "n":
-                    index = index.HasValue ? index.Value + 1 : FirstFreeIndex(sb, targetDir, pathExists);
+                    index = index.HasValue ? index.Value + 1 : FirstFreeIndex(
+                        n => Render(pattern, fileName, fileTimeLocal, targetDir, pathExists, n), targetDir, pathExists);
                     sb.Append(index.Value);
                     break;
                 case "date": sb.Append(FormatDate(fileTimeLocal, DefaultDateFormat)); break;
@@ -63,15 +64,14 @@ public static class RenameTokenRenderer
     private static string FormatDate(System.DateTime fileTimeLocal, string format)
         => fileTimeLocal.ToString(format, System.Globalization.CultureInfo.InvariantCulture);
 
-    // Probes "<targetDir>\<rendered so far><n>" for n = 1, 2, ... and returns the first n
+    // Probes "<targetDir>\<whole name rendered with n>" for n = 1, 2, ... and returns the first n
     // for which pathExists reports no entry.
-    private static int FirstFreeIndex(StringBuilder renderedSoFar, string targetDir, Func<string, bool> pathExists)
+    private static int FirstFreeIndex(Func<int, string> renderWith, string targetDir, Func<string, bool> pathExists)
     {
-        string prefix = Sanitize(renderedSoFar.ToString());
         for (int n = 1; n <= MaxProbes; n++)
-            if (!pathExists(System.IO.Path.Combine(targetDir, prefix + n))) return n;
+            if (!pathExists(System.IO.Path.Combine(targetDir, renderWith(n)))) return n;
         throw new System.InvalidOperationException(
-            $"No free rename index below {MaxProbes} in '{targetDir}' for prefix '{prefix}'.");
+            $"No free rename index below {MaxProbes} in '{targetDir}' for '{renderWith(1)}'.");
     }
 
     private static string Sanitize(string name)

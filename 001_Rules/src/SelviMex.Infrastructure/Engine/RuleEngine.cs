@@ -142,6 +142,8 @@ public sealed class RuleEngine : IEngineControl, IDisposable
                     watcher.Dispose();
                     _watchers.Remove(watcher);
                     Pause(folder);
+                    int watched = _watched.FindIndex(w => w.Folder.Id == folder.Id);
+                    if (watched >= 0) _watched[watched] = (folder, false); // so the folder check watches it anew
                 });
                 watcher.EnableRaisingEvents = true;
                 _watchers.Add(watcher);
@@ -153,7 +155,7 @@ public sealed class RuleEngine : IEngineControl, IDisposable
         }
     }
 
-    // A folder that went away or came back since it was watched: watch anew, which pauses or resumes it.
+    // A folder that went away or came back since it was watched, or lost its watcher: watch anew, which pauses or resumes it.
     private void CheckFolders()
     {
         _folderCheckUtc = DateTime.UtcNow;
@@ -267,7 +269,7 @@ public sealed class RuleEngine : IEngineControl, IDisposable
                     string folder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(action.TargetFolder!));
                     if (string.Equals(Path.GetDirectoryName(current), folder, StringComparison.OrdinalIgnoreCase)) return null;
                     string target = Path.Combine(folder, name);
-                    if (File.Exists(target))
+                    if (File.Exists(target) || Directory.Exists(target))
                     {
                         if (action.Conflict == ConflictPolicy.Skip) return (Outcomes.Skipped, target, $"{name} is already in {folder}.");
                         target = FirstFreePath(folder, name);
@@ -284,7 +286,7 @@ public sealed class RuleEngine : IEngineControl, IDisposable
                 case ActionType.Rename:
                     string directory = Path.GetDirectoryName(current)!;
                     string renamed = Path.Combine(directory, RenameTokenRenderer.Render(action.RenamePattern!, name,
-                        File.GetLastWriteTime(current), directory, p => File.Exists(p) || Directory.Exists(p)));
+                        File.GetLastWriteTime(execute ? current : action.SourcePath), directory, p => File.Exists(p) || Directory.Exists(p)));
                     if (File.Exists(renamed) || Directory.Exists(renamed))
                         return (Outcomes.Skipped, renamed, $"{Path.GetFileName(renamed)} is taken.");
                     if (execute)
