@@ -286,6 +286,18 @@ public class WindowTests
         Assert.Equal((true, ConflictPolicy.AppendNumber), (((SizeCondition)fresh.Result!.Conditions[0]).Above, ((MoveAction)fresh.Result.Actions[0]).Conflict));
     }
 
+    [AvaloniaFact]
+    public void A_dialog_without_an_owner_shows_and_answers()
+    {
+        var body = new TextBlock { Text = "Go on?" };
+        Task<ModalResult> answer = ModalWindow.ShowAsync(null, "Question", body, "Yes", "No");
+        Window dialog = Assert.IsType<ModalWindow>(TopLevel.GetTopLevel(body));
+        dialog.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "No").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(answer.IsCompletedSuccessfully);
+        Assert.Equal(ModalResult.Secondary, answer.Result);
+    }
+
     private static RuleEditorWindow Open(RuleEditorViewModel editor)
     {
         var window = new RuleEditorWindow(editor);

@@ -104,7 +104,7 @@ Onboarding = new OnboardingViewModel(
             };
         }
 
-        _engine.Status += OnEngineStatus;
+        _engine.Status += status => RunOnUi(() => OnEngineStatus(status));
     }
 
     private void ConfirmOnboarding()

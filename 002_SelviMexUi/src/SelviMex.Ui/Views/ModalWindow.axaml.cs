@@ -30,7 +30,18 @@ public partial class ModalWindow : Window
             window.AddButton(secondaryText, ModalResult.Secondary);
         }
 
-        await window.ShowDialog(owner);
+        if (owner is not null)
+        {
+            await window.ShowDialog(owner);
+        }
+        else
+        {
+            var closed = new TaskCompletionSource();
+            window.Closed += (_, _) => closed.TrySetResult();
+            window.Show();
+            await closed.Task;
+        }
+
         return window._result;
     }
 
