@@ -23,7 +23,7 @@ public sealed partial class ActionRowViewModel : ObservableObject
         get
         {
             if (Kind != ActionKind.Rename) return string.Empty;
-            return RenameTokenRenderer.Render(Pattern, "report.pdf",
+            return RenameTokenRenderer.Render(Pattern, RuleEditorViewModel.SampleFileName,
                 RuleEditorViewModel.SampleFileTime, "C:\\SelviMex", _ => false);
         }
     }
