@@ -69,11 +69,7 @@ public partial class RuleEditorWindow : Window
         // The Browse button's Tag is bound to the action row it belongs to.
         if (sender is not Control { Tag: ActionRowViewModel actionRow }) return;
 
-        var host = TopLevel.GetTopLevel(this) as Window;
-        if (host == null) return;
-
-        var chosen = await FolderPicker.Default.PickFolderAsync(
-            host, "Choose the target folder");
+        var chosen = await FolderPicker.Default.PickFolderAsync(this, "Choose the target folder");
         if (chosen != null)
         {
             actionRow.TargetFolder = chosen;
