@@ -95,7 +95,7 @@ public sealed partial class MainViewModel : ObservableObject
         // sort Downloads and Desktop — never silently.
         if (!_settingsStore.LoadOrDefault(new SelviMex.Infrastructure.Persistence.Settings()).Initialized)
         {
-Onboarding = new OnboardingViewModel(
+            Onboarding = new OnboardingViewModel(
                 confirm: ConfirmOnboarding,
                 skip: SkipOnboarding)
             {
@@ -128,11 +128,11 @@ Onboarding = new OnboardingViewModel(
         CompleteOnboarding();
     }
 
-private void SkipOnboarding()
+    private void SkipOnboarding()
     {
         CompleteOnboarding();
     }
-private void CompleteOnboarding()
+    private void CompleteOnboarding()
     {
         SelviMex.Infrastructure.Persistence.Settings current = _settingsStore.LoadOrDefault(new SelviMex.Infrastructure.Persistence.Settings());
         current.Initialized = true;
@@ -213,7 +213,7 @@ private void CompleteOnboarding()
         TrayStatusText = combined;
     }
 
-private string FolderPathOrPayload(StatusEvent status)
+    private string FolderPathOrPayload(StatusEvent status)
     {
         return Folders.Folders.FirstOrDefault(f => f.Id == status.FolderId)?.Path ?? status.Payload;
     }
